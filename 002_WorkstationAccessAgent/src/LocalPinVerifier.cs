@@ -90,6 +90,28 @@ internal static class LocalPinVerifier
         }
     }
 
+    /// <summary>
+    /// Derives the trimmed PIN with the stored salt and iterations and compares in fixed time. No
+    /// verifier, or one that cannot be read, never matches.
+    /// </summary>
+    public static bool Matches(string pin)
+    {
+        try
+        {
+            if (!File.Exists(Paths.LocalPinVerifierFile)) return false;
+            VerifierData? data = JsonSerializer.Deserialize<VerifierData>(File.ReadAllText(Paths.LocalPinVerifierFile), Json.Options);
+            if (data is null) return false;
+            byte[] expected = Convert.FromBase64String(data.Hash);
+            byte[] actual = Rfc2898DeriveBytes.Pbkdf2(pin.Trim(), Convert.FromBase64String(data.Salt), data.Iterations, HashAlgorithmName.SHA256, HashBytes);
+            return CryptographicOperations.FixedTimeEquals(actual, expected);
+        }
+        catch (Exception ex)
+        {
+            AgentLog.Write("[pin] could not read local PIN verifier: " + ex.Message);
+            return false;
+        }
+    }
+
     public static bool Exists
     {
         get

@@ -15,9 +15,10 @@ internal sealed class PipeServer
     public const string PipeName = "WorkstationAccessAgent";
     private static readonly JsonSerializerOptions ReplyOptions = new() { WriteIndented = false };
     /// <summary>
-    /// Built once and reused for every pipe instance.
+    /// Built once and reused for every pipe instance. Pipe ACLs are a Windows API, so other systems
+    /// get none.
     /// </summary>
-    private static readonly PipeSecurity PipeAcl = BuildPipeAcl();
+    private static readonly PipeSecurity? PipeAcl = OperatingSystem.IsWindows() ? BuildPipeAcl() : null;
     private readonly ClientAgent _agent;
 
     public PipeServer(ClientAgent agent)
@@ -28,18 +29,19 @@ internal sealed class PipeServer
     public async Task RunAsync(CancellationToken token)
     {
         AgentLog.Write("[pipe] listening on " + PipeName);
+        NamedPipeServerStream? pipe = null;
         while (!token.IsCancellationRequested)
         {
-            NamedPipeServerStream? pipe = null;
             try
             {
-                pipe = CreatePipe();
+                pipe ??= CreatePipe();
                 await pipe.WaitForConnectionAsync(token);
+                NamedPipeServerStream connected = pipe;
+                // The next instance exists before the handler can close this one; on Unix the
+                // last instance to close removes the socket that clients connect to.
+                pipe = CreatePipe();
                 // The handler is not awaited, so the loop can accept the next client at once.
-                _ = HandleConnectionAsync(pipe, token);
-                // Setting pipe to null hands the stream to the handler, so the catch blocks below
-                // do not dispose it.
-                pipe = null;
+                _ = HandleConnectionAsync(connected, token);
             }
             catch (OperationCanceledException)
             {
@@ -49,6 +51,7 @@ internal sealed class PipeServer
             catch (Exception ex)
             {
                 pipe?.Dispose();
+                pipe = null;
                 AgentLog.Write("[pipe] accept failed: " + ex.Message);
                 // The one-second pause keeps repeated accept failures from spinning.
                 await Task.Delay(1000, token);
@@ -58,6 +61,8 @@ internal sealed class PipeServer
 
     private static NamedPipeServerStream CreatePipe()
     {
+        if (PipeAcl is null)
+            return new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         return NamedPipeServerStreamAcl.Create(
             PipeName,
             PipeDirection.InOut,

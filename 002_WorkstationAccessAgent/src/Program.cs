@@ -34,7 +34,8 @@ internal static class Program
         var agent = new ClientAgent(SecureStore.Load());
         agent.ApplyCachedPolicy(); // restore DisableTaskMgr immediately, before the pipe is even up
 
-        using var cancellation = new CancellationTokenSource();
+        // Not disposed: ProcessExit still cancels it after Main has returned.
+        var cancellation = new CancellationTokenSource();
         ShutdownSource = cancellation;
         Console.CancelKeyPress += (_, e) =>
         {
