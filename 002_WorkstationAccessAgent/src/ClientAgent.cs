@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -9,6 +10,7 @@ namespace WorkstationAccessAgent;
 /// </summary>
 internal sealed class ClientAgent
 {
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
     private readonly SecureStore _store;
     private volatile string? _authToken;
 
@@ -57,6 +59,41 @@ internal sealed class ClientAgent
                 LocalPinVerifier.Write(pin);
                 AgentLog.Write("[pin] admin PIN changed");
                 return new { ok = true, message = "Admin PIN saved." };
+            }
+
+            case "pair":
+            {
+                // The first-run pairing needs no PIN, but only while this PC holds no device token.
+                bool firstRun = Flag(request, "firstRun") && string.IsNullOrWhiteSpace(_store.Settings.DeviceToken);
+                if (!firstRun && !IsAuthorized(request)) return Refused();
+                string uid = Text(request, "deviceUid").Trim();
+                string baseUrl = Text(request, "baseUrl").Trim().TrimEnd('/');
+                var (body, message) = await PostAsync(baseUrl + "/api/device/activate",
+                    new { device_uid = uid, pairing_code = Text(request, "pairingCode").Trim() }, "");
+                string token = body is { } answer ? Text(answer, "token") : "";
+                if (token.Length == 0) return new { ok = false, message = body is null ? message : "The server sent no device token." };
+
+                SecureSettings s = _store.Settings;
+                s.LaravelBaseUrl = baseUrl;
+                s.DeviceUid = uid;
+                s.DeviceToken = token;
+                s.SetupComplete = true;
+                _store.Save();
+                AgentLog.Write("[pair] paired as " + uid);
+                await ConfigFetcher.LoadAsync(_store);
+                return new { ok = true, message = "Paired as " + uid + "." };
+            }
+
+            case "forget_pairing":
+            {
+                if (!IsAuthorized(request)) return Refused();
+                SecureSettings s = _store.Settings;
+                var (body, message) = await PostAsync(s.LaravelBaseUrl.Trim().TrimEnd('/') + "/api/device/unpair", new { }, s.DeviceToken);
+                if (body is not { } answer) return new { ok = false, message };
+                s.DeviceToken = "";
+                _store.Save();
+                AgentLog.Write("[pair] unpaired; device token cleared");
+                return new { ok = true, pairingCode = Text(answer, "pairing_code"), message = "Unpaired." };
             }
 
             case "set_watchdog":
@@ -109,6 +146,33 @@ internal sealed class ClientAgent
         if (withToken) reply["deviceToken"] = s.DeviceToken;
         if (maintenanceExit is bool active) reply["maintenanceExit"] = active;
         return reply;
+    }
+
+    /// <summary>
+    /// Posts JSON to the server. Gives the answer's body on success; otherwise no body and a
+    /// message for the client, the server's own when it sent one.
+    /// </summary>
+    private static async Task<(JsonElement? Body, string Message)> PostAsync(string url, object payload, string deviceToken)
+    {
+        try
+        {
+            using var req = new HttpRequestMessage(HttpMethod.Post, url) { Content = JsonContent.Create(payload) };
+            req.Headers.Accept.ParseAdd("application/json");
+            if (deviceToken.Length > 0) req.Headers.Add("X-Device-Token", deviceToken);
+            using HttpResponseMessage res = await Http.SendAsync(req);
+            string text = await res.Content.ReadAsStringAsync();
+            JsonElement? body = null;
+            try { body = JsonDocument.Parse(text).RootElement.Clone(); } catch (JsonException) { }
+            if (res.IsSuccessStatusCode && body is { ValueKind: JsonValueKind.Object }) return (body, "");
+            AgentLog.Write($"[pair] HTTP {(int)res.StatusCode} from {url}");
+            string message = body is { ValueKind: JsonValueKind.Object } error ? Text(error, "message") : "";
+            return (null, message.Length > 0 ? message : $"The server answered HTTP {(int)res.StatusCode}.");
+        }
+        catch (Exception ex)
+        {
+            AgentLog.Write("[pair] request to " + url + " failed: " + ex.Message);
+            return (null, "Could not reach the server: " + ex.Message);
+        }
     }
 
     private bool IsAuthorized(JsonElement request)

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using WorkstationAccessAgent;
 using WorkstationAccessClient;
 using Xunit;
@@ -21,7 +23,11 @@ public abstract class AgentTestBase : IDisposable
 {
     protected AgentTestBase() => ClearAgentState();
 
-    public virtual void Dispose() => ClearAgentState();
+    public virtual void Dispose()
+    {
+        ClearAgentState();
+        File.Delete(ClientConfig.ConfigPath);
+    }
 
     internal static void ClearAgentState()
     {
@@ -88,5 +94,62 @@ internal static class AgentProcess
         info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "WorkstationAccessAgent.dll"));
         foreach (string arg in args) info.ArgumentList.Add(arg);
         return Process.Start(info)!;
+    }
+}
+
+/// <summary>
+/// The server stand-in started on a free loopback port with the test data below.
+/// </summary>
+internal sealed class StandInServer : IDisposable
+{
+    private const string Data = """
+        {
+          "config_version": "7",
+          "config": { "no_presence_timeout_seconds": 5, "inactivity_warning_seconds": 500, "shutdown_grace_seconds": 90, "admin_pin": "8642" },
+          "devices": [ { "uid": "PC-A", "pairing_code": "111111" }, { "uid": "PC-B", "pairing_code": "222222" } ],
+          "students": [ { "card_id": "04A1B2C3", "student_number": "20231234", "last_name": "Cruz", "first_name": "Ana", "middle_name": "Lopez", "course": "BSIT" } ],
+          "commands": { "PC-A": [ { "type": "announcement", "message": "Lab closes at 8." } ] }
+        }
+        """;
+
+    private readonly Process _process;
+
+    private StandInServer(Process process, int port)
+    {
+        _process = process;
+        Port = port;
+    }
+
+    public int Port { get; }
+    public string BaseUrl => $"http://127.0.0.1:{Port}";
+
+    public static async Task<StandInServer> StartAsync(int port = 0)
+    {
+        if (port == 0)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+        }
+        string dataFile = Path.Combine(Path.GetTempPath(), "standin-serverdata.json");
+        File.WriteAllText(dataFile, Data);
+        var info = new ProcessStartInfo("dotnet") { UseShellExecute = false };
+        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "LaravelServer.dll"), "--urls", $"http://127.0.0.1:{port}", $"--DataFile={dataFile}", "--Logging:LogLevel:Default=Warning" })
+            info.ArgumentList.Add(arg);
+        var server = new StandInServer(Process.Start(info)!, port);
+        using var http = new HttpClient();
+        await AgentTestBase.WaitUntilAsync(async () =>
+        {
+            try { return (await http.GetAsync(server.BaseUrl + "/login")).IsSuccessStatusCode; }
+            catch (HttpRequestException) { return false; }
+        });
+        return server;
+    }
+
+    public void Dispose()
+    {
+        if (!_process.HasExited) _process.Kill();
+        _process.WaitForExit();
     }
 }

@@ -6,12 +6,6 @@ namespace WorkstationAccess.Tests;
 [Collection(MachineState.Name)]
 public sealed class ClientConfigTests : AgentTestBase
 {
-    public override void Dispose()
-    {
-        base.Dispose();
-        File.Delete(ClientConfig.ConfigPath);
-    }
-
     [Fact]
     public async Task ConfigComesFromTheAgentAndIsKeptWithoutIt()
     {
