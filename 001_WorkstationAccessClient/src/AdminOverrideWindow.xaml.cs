@@ -5,19 +5,6 @@ using System.Windows.Threading;
 
 namespace WorkstationAccessClient;
 
-public enum AdminAction
-{
-    None,
-    Exit,
-    Setup,
-    ViewLog,
-    ToggleMode,
-    LockNow,
-    BypassLockscreen,
-    Restart,
-    Shutdown
-}
-
 public partial class AdminOverrideWindow : Window
 {
     /// <summary>
