@@ -16,6 +16,8 @@ public sealed class AgentTests : AgentTestBase
         try
         {
             await WaitUntilAsync(() => AgentClient.IsAvailableAsync());
+            // Requests in quick succession each get their answer.
+            for (int i = 0; i < 100; i++) Assert.True(await AgentClient.IsAvailableAsync());
 
             using Process second = AgentProcess.Start();
             Assert.True(second.WaitForExit(10000));
