@@ -125,13 +125,7 @@ internal sealed class StandInServer : IDisposable
 
     public static async Task<StandInServer> StartAsync(int port = 0)
     {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
+        if (port == 0) port = FreePort();
         string dataFile = Path.Combine(Path.GetTempPath(), "standin-serverdata.json");
         File.WriteAllText(dataFile, Data);
         var info = new ProcessStartInfo("dotnet") { UseShellExecute = false };
@@ -145,6 +139,15 @@ internal sealed class StandInServer : IDisposable
             catch (HttpRequestException) { return false; }
         });
         return server;
+    }
+
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 
     public void Dispose()

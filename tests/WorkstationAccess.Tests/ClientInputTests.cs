@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using WorkstationAccessClient;
 using Xunit;
 
@@ -10,10 +9,7 @@ public sealed class ClientInputTests
     [Fact]
     public async Task HttpListenerTakesScansAndMotion()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = StandInServer.FreePort();
 
         using var listener = new ClientHttpListener(port, 3);
         var scanned = new TaskCompletionSource<(string, int)>();
