@@ -56,6 +56,8 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        // The splash was created first; the lock screen takes its place so closing it keeps the app.
+        Application.Current.MainWindow = this;
         App.ClientWindow = this;
         AppMode.Refresh();
         App.StartupLog($"mode {AppMode.Current} ({AppMode.Source})");
@@ -73,7 +75,7 @@ public partial class MainWindow : Window
         _hwnd = new WindowInteropHelper(this).Handle;
         HwndSource.FromHwnd(_hwnd)?.AddHook(WndProc);
         RegisterHotkey(HotkeyAdmin, ModControl | ModShift, 0x41); // Ctrl+Shift+A
-        RegisterHotkey(HotkeyPirMonitor, ModControl | ModShift, 0x50); // Ctrl+Shift+P
+        if (AppMode.PirMonitorEnabled) RegisterHotkey(HotkeyPirMonitor, ModControl | ModShift, 0x50); // Ctrl+Shift+P
         RefreshSimulationHotkey();
     }
 

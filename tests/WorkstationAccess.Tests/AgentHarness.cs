@@ -112,6 +112,7 @@ internal sealed class StandInServer : IDisposable
         }
         """;
 
+    private static readonly string DataFile = Path.Combine(Path.GetTempPath(), "standin-serverdata.json");
     private readonly Process _process;
 
     private StandInServer(Process process, int port)
@@ -126,10 +127,9 @@ internal sealed class StandInServer : IDisposable
     public static async Task<StandInServer> StartAsync(int port = 0)
     {
         if (port == 0) port = FreePort();
-        string dataFile = Path.Combine(Path.GetTempPath(), "standin-serverdata.json");
-        File.WriteAllText(dataFile, Data);
+        File.WriteAllText(DataFile, Data);
         var info = new ProcessStartInfo("dotnet") { UseShellExecute = false };
-        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "LaravelServer.dll"), "--urls", $"http://127.0.0.1:{port}", $"--DataFile={dataFile}", "--Logging:LogLevel:Default=Warning" })
+        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "LaravelServer.dll"), "--urls", $"http://127.0.0.1:{port}", $"--DataFile={DataFile}", "--Logging:LogLevel:Default=Warning" })
             info.ArgumentList.Add(arg);
         var server = new StandInServer(Process.Start(info)!, port);
         using var http = new HttpClient();
@@ -154,5 +154,6 @@ internal sealed class StandInServer : IDisposable
     {
         if (!_process.HasExited) _process.Kill();
         _process.WaitForExit();
+        File.Delete(DataFile);
     }
 }

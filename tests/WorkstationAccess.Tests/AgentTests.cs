@@ -32,7 +32,7 @@ public sealed class AgentTests : AgentTestBase
     }
 
     [Fact]
-    public async Task InstallerSeedVerifiesTheSeededPinOnly()
+    public void InstallerSeedVerifiesTheSeededPinOnly()
     {
         byte[] salt = RandomNumberGenerator.GetBytes(16);
         byte[] hash = Rfc2898DeriveBytes.Pbkdf2("2468", salt, 100000, HashAlgorithmName.SHA256, 32);
@@ -44,9 +44,9 @@ public sealed class AgentTests : AgentTestBase
             Assert.Equal(0, seed.ExitCode);
         }
 
-        await using var agent = await InProcessAgent.StartAsync();
-        Assert.True(await AgentClient.VerifyPinAsync(" 2468 "));
-        Assert.False(await AgentClient.VerifyPinAsync("1357"));
+        // Checked before anything in this process loads SecureStore, which would seed it too.
+        Assert.True(LocalPinVerifier.Matches(" 2468 "));
+        Assert.False(LocalPinVerifier.Matches("1357"));
     }
 
     [Fact]
@@ -101,20 +101,25 @@ public sealed class AgentTests : AgentTestBase
         using var stop = new CancellationTokenSource();
         Task watchdog = ClientWatchdog.RunAsync(stop.Token);
 
-        await Task.Delay(4000);
+        // Two polls (3 s each) plus the grace: without the "seen" rule it would have acted by now.
+        await Task.Delay(8000);
         Assert.DoesNotContain("[watchdog] client gone", File.ReadAllText(Paths.LogFile));
 
         // A stand-in client: a copy of sleep under the client's process name.
         string fake = Path.Combine(Path.GetTempPath(), "WorkstationAccessClient");
         File.Copy("/bin/sleep", fake, overwrite: true);
-        using (Process client = Process.Start(fake, "60"))
+        try
         {
+            using Process client = Process.Start(fake, "60");
             await Task.Delay(4000);
             Assert.DoesNotContain("[watchdog] client gone", File.ReadAllText(Paths.LogFile));
             client.Kill();
             client.WaitForExit();
         }
-        File.Delete(fake);
+        finally
+        {
+            File.Delete(fake);
+        }
 
         await WaitUntilAsync(() => Task.FromResult(File.ReadAllText(Paths.LogFile).Contains("[watchdog] client gone for 1s")));
         stop.Cancel();
