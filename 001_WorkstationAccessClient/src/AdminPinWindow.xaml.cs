@@ -10,10 +10,13 @@ namespace WorkstationAccessClient;
 /// </summary>
 public partial class AdminPinWindow : Window
 {
+    private bool _closed;
+
     public AdminPinWindow(string prompt = "Enter the admin PIN")
     {
         InitializeComponent();
         TxtPrompt.Text = prompt;
+        Closed += (_, _) => _closed = true;
         Loaded += (_, _) =>
         {
             try { if (Owner == null && Application.Current?.MainWindow is { } mw && mw != this) Owner = mw; } catch { }
@@ -72,6 +75,9 @@ public partial class AdminPinWindow : Window
         {
             ok = false;
         }
+
+        // Escape, Alt+F4 or an earlier check may have closed the dialog while this one was awaited.
+        if (_closed) return;
 
         if (ok)
         {

@@ -75,7 +75,7 @@ internal static class AgentClient
             using var writer = new StreamWriter(pipe, new UTF8Encoding(false), 1024, leaveOpen: true) { AutoFlush = true };
             using var reader = new StreamReader(pipe, new UTF8Encoding(false), false, 1024, leaveOpen: true);
             await writer.WriteLineAsync(JsonSerializer.Serialize(request)).ConfigureAwait(false);
-            var line = await reader.ReadLineAsync().ConfigureAwait(false);
+            var line = await reader.ReadLineAsync(timeoutCts.Token).ConfigureAwait(false);
             // Closed pipe with no line yields null, treated like an unavailable agent.
             return line == null ? null : JsonSerializer.Deserialize<AgentReply>(line, ReadOptions);
         }

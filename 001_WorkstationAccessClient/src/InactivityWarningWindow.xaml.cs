@@ -25,6 +25,8 @@ public partial class InactivityWarningWindow : Window
         _secondsRemaining = Math.Clamp(countdownSeconds, 3, 120);
         CountdownText.Text = _secondsRemaining.ToString();
         _countdownTimer.Tick += CountdownTimer_Tick;
+        // Closing from the title bar or with Alt+F4 stops the countdown too.
+        Closed += (_, _) => _countdownTimer.Stop();
         _countdownTimer.Start();
     }
 

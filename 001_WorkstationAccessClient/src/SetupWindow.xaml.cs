@@ -222,7 +222,8 @@ public partial class SetupWindow : Window
                 break;
             }
 
-        var selectedBaud = cfg.SerialBaud > 0 ? cfg.SerialBaud : 115200;
+        var selectedBaud = !resetSelection && CmbBaud.SelectedItem is int pickedBaud ? pickedBaud
+            : cfg.SerialBaud > 0 ? cfg.SerialBaud : 115200;
         CmbBaud.Items.Clear();
         foreach (var baud in BaudRates) CmbBaud.Items.Add(baud);
         if (!BaudRates.Contains(selectedBaud)) CmbBaud.Items.Add(selectedBaud);

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Pipes;
 using System.Security.Cryptography;
 using WorkstationAccessAgent;
 using WorkstationAccessClient;
@@ -12,6 +13,15 @@ public sealed class AgentTests : AgentTestBase
     [Fact]
     public async Task AgentStartsOnceAndAnswersPing()
     {
+        // A pipe that takes the request and never answers counts as no agent.
+        using (var silent = new NamedPipeServerStream("WorkstationAccessAgent", PipeDirection.InOut, 1,
+                   PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+        {
+            Task accept = silent.WaitForConnectionAsync();
+            Assert.False(await AgentClient.IsAvailableAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+            await accept;
+        }
+
         using Process agent = AgentProcess.Start();
         try
         {
