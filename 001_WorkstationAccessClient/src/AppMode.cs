@@ -63,7 +63,7 @@ public static class AppMode
 
     private static string? ReadCommandLineMode()
     {
-        var mode = (string?)null;
+        string? mode = null;
         // The last matching argument wins, e.g. "--debug --prod" gives Production.
         foreach (var arg in Environment.GetCommandLineArgs())
         {

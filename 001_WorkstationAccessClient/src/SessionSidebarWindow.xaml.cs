@@ -195,7 +195,7 @@ public partial class SessionSidebarWindow : Window
         SidebarCourse.Text = hasCourse && hasNumber
             ? $"{student.Course}  •  ID {number}"
             : hasCourse
-                ? student.Course!
+                ? student.Course
                 : hasNumber
                     ? $"ID {number}"
                     : "Signed in";

@@ -60,7 +60,7 @@ public partial class SetupWindow : Window
     private bool _isModalHiding;
     private bool _firstRun;
     private static readonly int[] BaudRates = new[] { 9600, 19200, 38400, 57600, 115200, 230400, 460800 };
-    private static readonly object _soundExtractLock = new();
+    private static readonly object SoundExtractLock = new();
     private static bool _soundsExtracted;
     private Window? _suspendedOwnerWindow;
 
@@ -147,7 +147,6 @@ public partial class SetupWindow : Window
     private void UpdateAgentState()
     {
         var available = ClientConfig.AgentAvailable;
-        _ = ClientConfig.Instance;
         AgentStateDot.Fill = UiColor.Brush(available ? "success" : "warning");
         AgentStateTitle.Text = available ? "ACCESS AGENT CONNECTED" : "ACCESS AGENT UNAVAILABLE";
         AgentStateDetail.Text = available
@@ -183,10 +182,9 @@ public partial class SetupWindow : Window
     private string BuildDebugInfo()
     {
         var cfg = ClientConfig.Instance;
-        var build = "Release";
         var configAt = string.IsNullOrWhiteSpace(cfg.ConfigFetchedAt) ? "" : $" ({cfg.ConfigFetchedAt})";
         return $"Mode      : {AppMode.Label} ({AppMode.Source})\n" +
-               $"Build     : {build}\n" +
+               "Build     : Release\n" +
                $"Config    : {ClientConfig.ConfigPath}\n" +
                $"Power cfg : {cfg.ConfigSource}{configAt}\n" +
                $"Reader ID : {cfg.PcPort}\n" +
@@ -216,7 +214,7 @@ public partial class SetupWindow : Window
 
         CmbPort.SelectedIndex = 0;
         foreach (var item in CmbPort.Items)
-            if (item is PortChoice pc2 && pc2.Port.Equals(selectedPort, StringComparison.OrdinalIgnoreCase))
+            if (item is PortChoice choice && choice.Port.Equals(selectedPort, StringComparison.OrdinalIgnoreCase))
             {
                 CmbPort.SelectedItem = item;
                 break;
@@ -284,7 +282,7 @@ public partial class SetupWindow : Window
 
     private bool TryReadInt(System.Windows.Controls.TextBox box, int min, int max, string label, out int value)
     {
-        if (!Int32.TryParse(box.Text.Trim(), out value) || value < min || value > max)
+        if (!int.TryParse(box.Text.Trim(), out value) || value < min || value > max)
         {
             ShowFeedback("Check your input", $"{label} must be a whole number between {min} and {max}.");
             return false;
@@ -398,7 +396,7 @@ public partial class SetupWindow : Window
                 "WorkstationAccessClient", "cache", "sounds");
             var cachedPath = Path.Combine(cacheDir, fileName);
 
-            lock (_soundExtractLock)
+            lock (SoundExtractLock)
             {
                 if (!_soundsExtracted)
                 {
@@ -802,49 +800,49 @@ public partial class SetupWindow : Window
         var label = index == 1 ? ConnLabel1 : index == 2 ? ConnLabel2 : ConnLabel3;
         if (border == null || badgeBlock == null || label == null) return;
 
-        System.Windows.Media.Brush border_b, bg_b, glyph_b, label_b;
+        System.Windows.Media.Brush borderBrush, backgroundBrush, glyphBrush, labelBrush;
         switch (visual)
         {
             case ConnNodeVisual.Active:
-                border_b = BrushFromResource("AccentBrush", "#38BDF8"); bg_b = BrushFromResource("AccentTintBrush", "#2638BDF8");
-                glyph_b = BrushFromResource("TextBrush", "#F1F5FF"); label_b = BrushFromResource("TextBrush", "#F1F5FF");
+                borderBrush = BrushFromResource("AccentBrush", "#38BDF8"); backgroundBrush = BrushFromResource("AccentTintBrush", "#2638BDF8");
+                glyphBrush = BrushFromResource("TextBrush", "#F1F5FF"); labelBrush = BrushFromResource("TextBrush", "#F1F5FF");
                 break;
             case ConnNodeVisual.Success:
-                border_b = BrushFromResource("SuccessBrush", "#34D399"); bg_b = BrushFromResource("SuccessTintBrush", "#2634D399");
-                glyph_b = BrushFromResource("SuccessBrush", "#34D399"); label_b = BrushFromResource("SuccessBrush", "#34D399");
+                borderBrush = BrushFromResource("SuccessBrush", "#34D399"); backgroundBrush = BrushFromResource("SuccessTintBrush", "#2634D399");
+                glyphBrush = BrushFromResource("SuccessBrush", "#34D399"); labelBrush = BrushFromResource("SuccessBrush", "#34D399");
                 break;
             case ConnNodeVisual.Error:
-                border_b = BrushFromResource("DangerBrush", "#FB7185"); bg_b = BrushFromResource("DangerTintBrush", "#26FB7185");
-                glyph_b = BrushFromResource("DangerBrush", "#FB7185"); label_b = BrushFromResource("DangerBrush", "#FB7185");
+                borderBrush = BrushFromResource("DangerBrush", "#FB7185"); backgroundBrush = BrushFromResource("DangerTintBrush", "#26FB7185");
+                glyphBrush = BrushFromResource("DangerBrush", "#FB7185"); labelBrush = BrushFromResource("DangerBrush", "#FB7185");
                 break;
             default:
-                border_b = BrushFromResource("SurfaceBorderBrush", "#263A58"); bg_b = BrushFromResource("InsetBrush", "#0D1829");
-                glyph_b = BrushFromResource("MutedBrush", "#91A4C2"); label_b = BrushFromResource("MutedBrush", "#91A4C2");
+                borderBrush = BrushFromResource("SurfaceBorderBrush", "#263A58"); backgroundBrush = BrushFromResource("InsetBrush", "#0D1829");
+                glyphBrush = BrushFromResource("MutedBrush", "#91A4C2"); labelBrush = BrushFromResource("MutedBrush", "#91A4C2");
                 break;
         }
 
-        border.BorderBrush = border_b;
-        border.Background = bg_b;
-        label.Foreground = label_b;
+        border.BorderBrush = borderBrush;
+        border.Background = backgroundBrush;
+        label.Foreground = labelBrush;
 
         if (index == 2)
         {
-            if (ConnIcon2Arc1 != null) ConnIcon2Arc1.Stroke = glyph_b;
-            if (ConnIcon2Arc2 != null) ConnIcon2Arc2.Stroke = glyph_b;
-            if (ConnIcon2Arc3 != null) ConnIcon2Arc3.Stroke = glyph_b;
-            if (ConnIcon2Dot != null) ConnIcon2Dot.Fill = glyph_b;
+            if (ConnIcon2Arc1 != null) ConnIcon2Arc1.Stroke = glyphBrush;
+            if (ConnIcon2Arc2 != null) ConnIcon2Arc2.Stroke = glyphBrush;
+            if (ConnIcon2Arc3 != null) ConnIcon2Arc3.Stroke = glyphBrush;
+            if (ConnIcon2Dot != null) ConnIcon2Dot.Fill = glyphBrush;
         }
         else
         {
             var icon = index == 1 ? ConnIcon1 : ConnIcon3;
-            if (icon != null) icon.Foreground = glyph_b;
+            if (icon != null) icon.Foreground = glyphBrush;
         }
 
         if (!string.IsNullOrEmpty(badge))
         {
             badgeBlock.Text = badge;
             badgeBlock.Visibility = Visibility.Visible;
-            badgeBlock.Foreground = glyph_b;
+            badgeBlock.Foreground = glyphBrush;
         }
         else
         {
