@@ -124,9 +124,8 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Eight seconds is well past the fifteen-second init cap only in the sense that it runs
-    /// independently; it fires even if init is still pending, so the splash can close before the
-    /// window is revealed.
+    /// The eight seconds run independently of the fifteen-second init cap; the timer fires even if
+    /// init is still pending, so the splash can close before the window is revealed.
     /// </summary>
     private void ArmSplashFallback()
     {

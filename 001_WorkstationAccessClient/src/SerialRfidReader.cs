@@ -505,8 +505,8 @@ public sealed class SerialRfidReader : IDisposable
         {
             // "Ports (COM & LPT)" child devices carry the friendly name that Devices and
             // Printers shows, including the "(COMx)" suffix.
-            const string caption = "SELECT Name FROM Win32_PnPEntity WHERE Name LIKE '%(COM%'";
-            using var searcher = new System.Management.ManagementObjectSearcher(caption);
+            const string query = "SELECT Name FROM Win32_PnPEntity WHERE Name LIKE '%(COM%'";
+            using var searcher = new System.Management.ManagementObjectSearcher(query);
             using var results = searcher.Get();
             foreach (var item in results)
             {
@@ -602,8 +602,8 @@ public sealed class SerialRfidReader : IDisposable
         SerialPortInfo chosen = SelectPort(ports, configured);
         description = chosen.Description;
 
-        // A pin that is not present is still "not found" here, even when step 4 of SelectPort
-        // returns that name.
+        // A configured name that SelectPort returns counts as pinned, even when step 4 returns it
+        // while it is not present.
         bool pinned = configured.Length > 0 &&
                       chosen.PortName.Equals(configured, StringComparison.OrdinalIgnoreCase);
 
